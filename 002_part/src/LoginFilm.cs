@@ -239,6 +239,7 @@ internal sealed class LoginFilm : FrameworkElement {
                 GC.KeepAlive(film);
             }
         } catch (InvalidOperationException) {
+        } catch (ArgumentException) {
         } catch (System.ComponentModel.Win32Exception) {
         } catch (IOException) {
         }
