@@ -15,7 +15,7 @@ public class D3D8ProbeTests
     static int Run(string adapters, string library, out string output)
     {
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-        start.ArgumentList.Add(Path.Combine(root, "001_part/bin/D3D8Probe.exe"));
+        start.ArgumentList.Add(Path.Combine(root, "D3D8Probe/bin/D3D8Probe.exe"));
         start.ArgumentList.Add(Path.Combine(stubs, library));
         start.Environment["LD_LIBRARY_PATH"] = stubs;
         start.Environment.Remove("D3D8_ADAPTERS");
