@@ -430,13 +430,12 @@ internal sealed class PosterRails {
                 // lit, so the two cross-fade.
                 if (lit > 0.004) {
                     dc.DrawImage(card.color, place);
-                    int[] safe = card.patch;
                     // Converts the patch offsets from still-image pixels to the card's drawn size.
                     double zoom = cardWidth / book.width;
                     // Time-selected frame, not an accumulated float, so it loops exactly.
                     int frame = (int)((elapsed % card.period) / card.period * card.poses.Length);
-                    dc.DrawImage(card.poses[frame], new Rect(x + safe[0] * zoom, y + safe[1] * zoom,
-                        safe[2] * zoom, safe[3] * zoom));
+                    dc.DrawImage(card.poses[frame], new Rect(x + card.patch[0] * zoom,
+                        y + card.patch[1] * zoom, card.patch[2] * zoom, card.patch[3] * zoom));
                 }
                 if (lit < 0.996) {
                     if (lit > 0.004) dc.PushOpacity(1 - lit);
